@@ -41,6 +41,12 @@ grant all on zdbtest.* to 'zdb'@'127.0.0.1';
 SQL
 export ZDB_MYSQL="Host=127.0.0.1;Port=$MYSQL_PORT;Database=zdbtest;Username=zdb;Password=zdb_pw;SslMode=None;"
 
+# The SQL Server stand-in (stubs/SqlServer) on 127.0.0.1, its SQLite files in a data folder of this run.
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll --port "$SQLSERVER_PORT" --data "$work/sqlserver" >"$work/sqlserver.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 60); do (exec 3<>"/dev/tcp/127.0.0.1/$SQLSERVER_PORT") 2>/dev/null && break; sleep 0.5; done
+export ZDB_SQLSERVER="127.0.0.1,$SQLSERVER_PORT"
+
 export MONO_IOMAP=all LANG="${LANG:-C.UTF-8}"
 case "$mode" in
     test) dotnet test ZALLEVIO.Database.sln --no-build -nologo ;;
