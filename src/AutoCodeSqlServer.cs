@@ -40,7 +40,11 @@ namespace ZALLEVIO.Database
         /// <returns></returns>
         public string[] GetTableNameList()
         {
-            return null;
+            DBHelperSqlServer sqlHelper = new DBHelperSqlServer(_connection);
+            sqlHelper.Open();
+            string[] arrTableName = sqlHelper.GetTableName();
+            sqlHelper.Close();
+            return arrTableName;
         }
 
         /// <summary>
@@ -519,7 +523,45 @@ namespace ZALLEVIO.Database
         /// <returns></returns>
         public string CreateQueryFunction(DataTable dtTableDetails)
         {
-            return null;
+            string sqlCode = @"
+                public DataTable 【方法名】(【参数列表】)
+                {
+                    string sql=""select * from 【表名】 where 【主键where条件】"";
+                    DBHelperSqlServer db = new DBHelperSqlServer(_connection);
+【主键Param参数】
+                    db.Open();
+                    DataTable dt = db.ExecuteSelectCommand(sql,arrPrimaryKeyParam);
+                    db.Close();
+                    return dt;
+                }";
+
+            // GetTableDetails puts the table name only on the first row.
+            string tableName = dtTableDetails.Rows[0]["表名"].ToString();
+            string className = ConvertTableNameToClassName(tableName);
+            string methodName = "Query" + className;
+            string classVarName = ConvertClassNameToVarName(className);
+            string methodParameter = className + " " + classVarName;
+
+            string strMethodParameterWherePrimaryKey = "1=1";
+            foreach (DataRow row in dtTableDetails.Rows)
+            {
+                bool isIdentity = row["标识"].ToString() == "√";
+                bool isPrimaryKey = row["主键"].ToString() == "√";
+                if (!isIdentity && isPrimaryKey)
+                {
+                    strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", row["字段名"]);
+                }
+            }
+            strMethodParameterWherePrimaryKey = strMethodParameterWherePrimaryKey.Replace("1=1 and", string.Empty);
+
+            string strSqlParamKey = GetSqlParamCode(classVarName, dtTableDetails, true);
+
+            string sql = sqlCode.Replace("【方法名】", methodName);
+            sql = sql.Replace("【参数列表】", methodParameter);
+            sql = sql.Replace("【表名】", tableName);
+            sql = sql.Replace("【主键where条件】", strMethodParameterWherePrimaryKey);
+            sql = sql.Replace("【主键Param参数】", strSqlParamKey);
+            return sql;
         }
 
         /// <summary>
@@ -625,18 +667,49 @@ namespace ZALLEVIO.Database
         /// <returns></returns>
         public string CreateBllCode(string tableName)
         {
-            return null;
+            // The generated functions read the _connection field of the class they live in.
+            string codeBllClass = @"
+            public class 【类名称】Bll
+            {
+                string _connection;
+
+                public 【类名称】Bll(string connection)
+                {
+                    _connection = connection;
+                }
+【Service函数】
+【查询函数】
+            }";
+            string className = ConvertTableNameToClassName(tableName);
+            string strClass = codeBllClass.Replace("【类名称】", className);
+            strClass = strClass.Replace("【Service函数】", CreateServiceCode(tableName));
+            strClass = strClass.Replace("【查询函数】", CreateQueryFunction(GetTableDetails(tableName)));
+            return strClass;
         }
 
+        /// <summary>
+        /// 写入文件，目录不存在时自动创建
+        /// </summary>
+        /// <param name="filePath">文件路径</param>
+        /// <param name="content">文件内容</param>
+        /// <returns>true表示写入成功</returns>
         public bool WriterFile(string filePath, string content)
         {
-            string dirName = Path.GetDirectoryName(filePath);
-            if (!Directory.Exists(dirName))
+            try
             {
-                Directory.CreateDirectory(dirName);
+                string dirName = Path.GetDirectoryName(filePath);
+                if (!Directory.Exists(dirName))
+                {
+                    Directory.CreateDirectory(dirName);
+                }
+                File.WriteAllText(filePath, content);
+                return true;
             }
-            // Creates the directory when it is missing, then returns false.
-            return false;
+            catch (Exception ex)
+            {
+                LogFile.AddErrorLog(ex);
+                return false;
+            }
         }
     }
 }
