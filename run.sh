@@ -5,6 +5,7 @@
 # It installs mono-devel and mariadb-server from Debian where missing and stops what it started by PID.
 set -euo pipefail
 cd "$(dirname "$0")"
+export PATH="$PATH:/usr/sbin:/sbin"
 mode="${1:-test}"
 
 MYSQL_PORT="${MYSQL_PORT:-13306}"

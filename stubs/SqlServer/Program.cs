@@ -37,7 +37,7 @@ class Column
     public string Name;
     public byte Type;      // TDS type: 0x26 INTN, 0x68 BITN, 0x6D FLTN, 0x6F DATETIMN, 0xE7 NVARCHAR, 0xA5 BIGVARBINARY
     public int Size;       // INTN/FLTN/DATETIMN byte size; NVARCHAR/BIGVARBINARY max length in bytes (0xFFFF = max)
-    public byte Precision, Scale;
+    public byte Scale;
 }
 
 class Session
@@ -624,7 +624,7 @@ class Session
             case 0x38: c.Size = 4; break;
             case 0x3D or 0x3E or 0x7F: c.Size = 8; break;
             case 0x6A or 0x6C:                                  // decimal, numeric
-                c.Size = data[pos]; c.Precision = data[pos + 1]; c.Scale = data[pos + 2]; pos += 3; break;
+                c.Size = data[pos]; c.Scale = data[pos + 2]; pos += 3; break;
             case 0x23 or 0x63:                                  // text, ntext
                 c.Size = -1; pos += 4 + 5; break;
             case 0xA7 or 0xAF or 0xE7 or 0xEF:                  // varchar, char, nvarchar, nchar
