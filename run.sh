@@ -51,6 +51,6 @@ export ZDB_SQLSERVER="127.0.0.1,$SQLSERVER_PORT"
 export MONO_IOMAP=all LANG="${LANG:-C.UTF-8}"
 case "$mode" in
     test) dotnet test ZALLEVIO.Database.sln --no-build -nologo ;;
-    example) mono example/bin/Debug/net48/Example.exe ;;
+    example) mono example/bin/Debug/net48/Example.exe "${@:2}" ;;
     *) echo "usage: bash run.sh [test|example]" >&2; exit 2 ;;
 esac
