@@ -35,8 +35,8 @@ while (true)
 class Column
 {
     public string Name;
-    public byte Type;      // TDS type: 0x26 INTN, 0x68 BITN, 0x6D FLTN, 0x6F DATETIMN, 0xE7 NVARCHAR, 0xA5 BIGVARBINARY
-    public int Size;       // INTN/FLTN/DATETIMN byte size; NVARCHAR/BIGVARBINARY max length in bytes (0xFFFF = max)
+    public byte Type;      // TDS type: 0x26 INTN, 0x68 BITN, 0x6D FLTN, 0x6F DATETIMN, 0xE7 NVARCHAR
+    public int Size;       // INTN/FLTN/DATETIMN byte size; NVARCHAR max length in bytes (0xFFFF = max)
     public byte Scale;
 }
 
@@ -529,7 +529,7 @@ class Session
             meta.Write(0);                 // user type
             meta.Write((ushort)0x0009);    // nullable, updateable unknown
             meta.Write(c.Type);
-            if (c.Type == 0xE7 || c.Type == 0xA5) meta.Write((ushort)c.Size); else meta.Write((byte)c.Size);
+            if (c.Type == 0xE7) meta.Write((ushort)c.Size); else meta.Write((byte)c.Size);
             if (c.Type == 0xE7) meta.Write(Collation);
             meta.Write(BVarChar(c.Name));
         }
@@ -552,7 +552,6 @@ class Session
             : d.Contains("DATE") ? new Column { Type = 0x6F, Size = 8 }
             : values.Count > 0 && values[0] is long ? new Column { Type = 0x26, Size = values.All(v => v is long l && l >= int.MinValue && l <= int.MaxValue) ? 4 : 8 }
             : values.Count > 0 && values[0] is double ? new Column { Type = 0x6D, Size = 8 }
-            : values.Count > 0 && values[0] is byte[] ? new Column { Type = 0xA5, Size = 8000 }
             : new Column { Type = 0xE7 };
         try
         {
@@ -573,7 +572,6 @@ class Session
         0x68 => System.Convert.ToInt64(v) != 0,
         0x6D => System.Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture),
         0x6F => v is string s ? DateTime.Parse(s, System.Globalization.CultureInfo.InvariantCulture) : throw new FormatException(),
-        0xA5 => (byte[])v,
         _ => System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture),
     };
 
@@ -597,7 +595,7 @@ class Session
                 }
                 return;
             default:
-                byte[] bytes = isNull ? null : Convert(c, value) is byte[] raw ? raw : Encoding.Unicode.GetBytes((string)Convert(c, value));
+                byte[] bytes = isNull ? null : Encoding.Unicode.GetBytes((string)Convert(c, value));
                 if (c.Size != 0xFFFF)
                 {
                     w.Write(isNull ? (ushort)0xFFFF : (ushort)bytes.Length);
@@ -618,20 +616,13 @@ class Session
         var c = new Column { Type = data[pos++] };
         switch (c.Type)
         {
-            case 0x30: c.Size = 1; break;                       // fixed: tinyint, bit, smallint, int, datetime, float, bigint
-            case 0x32: c.Size = 1; break;
-            case 0x34: c.Size = 2; break;
-            case 0x38: c.Size = 4; break;
-            case 0x3D or 0x3E or 0x7F: c.Size = 8; break;
             case 0x6A or 0x6C:                                  // decimal, numeric
                 c.Size = data[pos]; c.Scale = data[pos + 2]; pos += 3; break;
-            case 0x23 or 0x63:                                  // text, ntext
+            case 0x63:                                          // ntext (a statement over 4000 characters)
                 c.Size = -1; pos += 4 + 5; break;
-            case 0xA7 or 0xAF or 0xE7 or 0xEF:                  // varchar, char, nvarchar, nchar
+            case 0xE7 or 0xEF:                                  // nvarchar, nchar
                 c.Size = BitConverter.ToUInt16(data, pos); pos += 2 + 5; break;
-            case 0xA5 or 0xAD:                                  // varbinary, binary
-                c.Size = BitConverter.ToUInt16(data, pos); pos += 2; break;
-            default:                                            // one-byte length: intn, bitn, fltn, datetimn, guid, money
+            default:                                            // one-byte length: intn, bitn, fltn, datetimn
                 c.Size = data[pos++]; break;
         }
         return c;
@@ -643,14 +634,13 @@ class Session
         int length;
         switch (c.Type)
         {
-            case 0x30 or 0x32 or 0x34 or 0x38 or 0x3D or 0x3E or 0x7F: length = c.Size; break;
-            case 0x23 or 0x63:
+            case 0x63:
                 length = BitConverter.ToInt32(data, pos); pos += 4;
                 if (length == -1) return null;
                 break;
-            case 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD when c.Size == 0xFFFF:
-                return Plp(data, ref pos, c.Type);
-            case 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD:
+            case 0xE7 or 0xEF when c.Size == 0xFFFF:
+                return Plp(data, ref pos);
+            case 0xE7 or 0xEF:
                 length = BitConverter.ToUInt16(data, pos); pos += 2;
                 if (length == 0xFFFF) return null;
                 break;
@@ -663,25 +653,22 @@ class Session
         pos += length;
         switch (c.Type)
         {
-            case 0x23 or 0xA7 or 0xAF: return Encoding.Latin1.GetString(span);
             case 0x63 or 0xE7 or 0xEF: return Encoding.Unicode.GetString(span);
-            case 0xA5 or 0xAD: return span.ToArray();
             case 0x6A or 0x6C:
                 var magnitude = new BigInteger(span.Slice(1), isUnsigned: true);
                 double number = (double)magnitude / Math.Pow(10, c.Scale);
                 return span[0] == 1 ? number : -number;
-            case 0x6D or 0x3E: return length == 4 ? BitConverter.ToSingle(span) : BitConverter.ToDouble(span);
-            case 0x3B: return (double)BitConverter.ToSingle(span);
-            case 0x6F or 0x3D:
+            case 0x6D: return length == 4 ? BitConverter.ToSingle(span) : BitConverter.ToDouble(span);
+            case 0x6F:
                 if (length == 4) return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(span)).AddMinutes(BitConverter.ToUInt16(span.Slice(2)));
                 return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(span)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(span.Slice(4)) / 0.3));
-            case 0x24: return new Guid(span).ToString();
-            default:   // integers and bits
+            default:   // intn, bitn
                 return length switch { 1 => (long)span[0], 2 => BitConverter.ToInt16(span), 4 => BitConverter.ToInt32(span), _ => BitConverter.ToInt64(span) };
         }
     }
 
-    static object Plp(byte[] data, ref int pos, byte type)
+    /// <summary>An nvarchar(max) value: total length, then chunks up to a zero-length one.</summary>
+    static string Plp(byte[] data, ref int pos)
     {
         ulong total = BitConverter.ToUInt64(data, pos);
         pos += 8;
@@ -694,7 +681,7 @@ class Session
             pos += 4 + chunk;
         }
         pos += 4;
-        return type is 0xA5 or 0xAD ? bytes.ToArray() : type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bytes.ToArray()) : Encoding.Latin1.GetString(bytes.ToArray());
+        return Encoding.Unicode.GetString(bytes.ToArray());
     }
 
     void Token(byte token, byte[] body)
