@@ -54,6 +54,7 @@ class Session
     SqliteConnection _db;
     string _bulkTable;
     List<string> _bulkColumns;
+    readonly HashSet<string> _identityInsert = new(StringComparer.OrdinalIgnoreCase);
     MemoryStream _out = new();
 
     public Session(TcpClient client, string dataDir)
@@ -341,7 +342,7 @@ class Session
         {
             // SqlBulkCopy: the destination's columns with no rows, then one collation row per column
             string table = m.Groups[1].Value;
-            Query($"select * from {table} limit 0", parameters, done, 0x01);
+            Query($"select * from {table} limit 0", parameters, done, 0x01, IdentityOf(Unquote(table)));
             Query($"select cid + 1 as colid, name, null as tds_collation, null as collation from pragma_table_info('{Unquote(table).Replace("'", "''")}') order by cid", parameters, done, more);
         }
         else if ((m = Regex.Match(sql, @"^insert\s+bulk\s+(\S+)\s*\((.*)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
@@ -353,14 +354,22 @@ class Session
         else if ((m = Regex.Match(sql, @"^select\s+top\s+0\s+\*\s+into\s+(\S+)\s+from\s+(\S+)$", RegexOptions.IgnoreCase)).Success)
         {
             // an empty copy of the source's columns; a #name is a temp table of this connection
-            string target = m.Groups[1].Value;
-            var columns = TableInfo(Unquote(m.Groups[2].Value)).Select(c => $"[{c.Name}] {c.Type}");
+            // (the identity column stays one, as SELECT INTO keeps it)
+            string target = m.Groups[1].Value, identity = IdentityOf(Unquote(m.Groups[2].Value));
+            var columns = TableInfo(Unquote(m.Groups[2].Value)).Select(c => c.Name == identity ? $"[{c.Name}] integer primary key autoincrement" : $"[{c.Name}] {c.Type}");
             string temp = Unquote(target).StartsWith('#') ? "temp " : "";
             NonQuery($"create {temp}table {target} ({string.Join(", ", columns)})", parameters, done, more);
         }
         else if ((m = Regex.Match(sql, @"^alter\s+table\s+(\S+)\s+add\s+constraint\s+(\S+)\s+primary\s+key\s*(\(.*\))$", RegexOptions.IgnoreCase)).Success)
         {
             NonQuery($"create unique index {m.Groups[2].Value} on {m.Groups[1].Value} {m.Groups[3].Value}", parameters, done, more);
+        }
+        else if ((m = Regex.Match(sql, @"^set\s+identity_insert\s+(\S+)\s+(on|off)$", RegexOptions.IgnoreCase)).Success)
+        {
+            string table = Unquote(m.Groups[1].Value);
+            if (IdentityOf(table) == null) throw new InvalidOperationException($"Table '{table}' does not have the identity property. Cannot perform SET operation.");
+            if (m.Groups[2].Value.Equals("on", StringComparison.OrdinalIgnoreCase)) _identityInsert.Add(table); else _identityInsert.Remove(table);
+            Done(done, more, 0, 0);
         }
         else if ((m = Regex.Match(sql, @"^backup\s+database\s+@(\w+)\s+to\s+disk\s*=\s*@(\w+)$", RegexOptions.IgnoreCase)).Success)
         {
@@ -391,6 +400,10 @@ class Session
         }
         else
         {
+            // an explicit value for an identity column needs IDENTITY_INSERT on
+            if ((m = Regex.Match(sql, @"^insert\s+into\s+(\S+?)\s*\(([^)]*)\)", RegexOptions.IgnoreCase)).Success && !_identityInsert.Contains(Unquote(m.Groups[1].Value))
+                && IdentityOf(Unquote(m.Groups[1].Value)) is string identity && m.Groups[2].Value.Split(',').Any(c => Unquote(c).Equals(identity, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException($"Cannot insert explicit value for identity column in table '{Unquote(m.Groups[1].Value)}' when IDENTITY_INSERT is set to OFF.");
             sql = Translate(sql);
             if (Regex.IsMatch(sql, @"^(select|pragma|with|values)\b", RegexOptions.IgnoreCase)) Query(sql, parameters, done, more);
             else NonQuery(sql, parameters, done, more);
@@ -403,6 +416,7 @@ class Session
         sql = Regex.Replace(sql, @"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+not\s+null)?(\s+primary\s+key)?", "integer primary key autoincrement", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"^delete\s+(?!from\b)", "delete from ", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"^truncate\s+table\s+", "delete from ", RegexOptions.IgnoreCase);
+        sql = Regex.Replace(sql, @"^if\s+object_id\s*\(\s*@\w+\s*\)\s+is\s+not\s+null\s+drop\s+table\s+", "drop table if exists ", RegexOptions.IgnoreCase);
         return Regex.Replace(sql, @"\boffset\s+(\d+)\s+rows\s+fetch\s+next\s+(\d+)\s+rows\s+only\b", "limit $2 offset $1", RegexOptions.IgnoreCase);
     }
 
@@ -430,7 +444,7 @@ class Session
         Done(done, (ushort)(more | (counted ? 0x10 : 0)), 0, counted ? count : 0);
     }
 
-    void Query(string sql, Dictionary<string, object> parameters, byte done, ushort more)
+    void Query(string sql, Dictionary<string, object> parameters, byte done, ushort more, string identity = null)
     {
         using var command = Command(sql, parameters);
         using var reader = command.ExecuteReader();
@@ -448,7 +462,7 @@ class Session
             reader.GetValues(row);
             rows.Add(row);
         }
-        Result(names, declared, rows, done, more);
+        Result(names, declared, rows, done, more, identity);
     }
 
     record ColumnInfo(string Name, string Type, bool NotNull, string Default, int Key);
@@ -467,12 +481,11 @@ class Session
     /// <summary>GetTableDetails' 12 columns, one row a column in column order, from SQLite's schema.</summary>
     void TableDetails(string table, byte done, ushort more)
     {
-        using var sqlCommand = Command("select sql from sqlite_master where type = 'table' and name = @t", new Dictionary<string, object> { ["t"] = table });
-        bool autoIncrement = (sqlCommand.ExecuteScalar() as string ?? "").Contains("autoincrement", StringComparison.OrdinalIgnoreCase);
+        string identityColumn = IdentityOf(table);
         var rows = new List<object[]>();
         foreach (var c in TableInfo(table))
         {
-            bool identity = autoIncrement && c.Key == 1 && c.Type.Equals("integer", StringComparison.OrdinalIgnoreCase);
+            bool identity = c.Name == identityColumn;
             var type = Regex.Match(c.Type, @"^\s*(\w+)\s*(?:\(\s*(\w+)\s*(?:,\s*(\d+)\s*)?\))?");
             string size = type.Groups[2].Value;
             rows.Add(new object[]
@@ -486,6 +499,14 @@ class Session
         }
         string[] names = { "表名", "表说明", "字段序号", "字段名", "标识", "主键", "类型", "长度", "小数位数", "允许空", "默认值", "字段说明" };
         Result(names, names.Select(n => "").ToArray(), rows, done, more);
+    }
+
+    /// <summary>A table's identity column (its autoincrement integer key, as CREATE TABLE's translation makes it), or null.</summary>
+    string IdentityOf(string table)
+    {
+        using var command = Command("select sql from sqlite_master where name = @t union all select sql from sqlite_temp_master where name = @t", new Dictionary<string, object> { ["t"] = table });
+        if (!(command.ExecuteScalar() as string ?? "").Contains("autoincrement", StringComparison.OrdinalIgnoreCase)) return null;
+        return TableInfo(table).FirstOrDefault(c => c.Key == 1 && c.Type.Equals("integer", StringComparison.OrdinalIgnoreCase))?.Name;
     }
 
     static string Unquote(string name) => name.Trim().TrimStart('[').TrimEnd(']').Replace("]]", "]");
@@ -513,7 +534,7 @@ class Session
     #region TDS tokens
 
     /// <summary>COLMETADATA, ROW tokens and DONE of one result set, each column typed from its declared type and values.</summary>
-    void Result(string[] names, string[] declared, List<object[]> rows, byte done, ushort more)
+    void Result(string[] names, string[] declared, List<object[]> rows, byte done, ushort more, string identity = null)
     {
         var columns = new Column[names.Length];
         for (int i = 0; i < names.Length; i++)
@@ -527,7 +548,7 @@ class Session
         foreach (var c in columns)
         {
             meta.Write(0);                 // user type
-            meta.Write((ushort)0x0009);    // nullable, updateable unknown
+            meta.Write((ushort)(c.Name == identity ? 0x0019 : 0x0009));    // nullable, updateable unknown, identity
             meta.Write(c.Type);
             if (c.Type == 0xE7) meta.Write((ushort)c.Size); else meta.Write((byte)c.Size);
             if (c.Type == 0xE7) meta.Write(Collation);
