@@ -489,12 +489,15 @@ namespace ZALLEVIO.Database
                 }
                 //获取数据表中的主键
                 var arrPrimaryKey = GetTablePrimaryKey(tableName);
+                //导入列中含自增列时，保留导入的自增值
+                var isKeepIdentity = GetTableDetails(tableName).Rows.Cast<DataRow>().Any(row => row["标识"].ToString() == "√"
+                    && arrSqlTableColumn.Contains(row["字段名"].ToString(), StringComparer.OrdinalIgnoreCase));
                 // Names are bracket-quoted so table names with spaces or ']' still form valid SQL.
                 var quotedTable = QuoteName(tableName);
                 var quotedTempTable = QuoteName("#" + tableName);
                 // The bulk copy uses the same connection as the statements, so it can see the
-                // session's #temp table.
-                var bulkCopy = new SqlBulkCopy(_cmd.Connection);
+                // session's #temp table. KeepIdentity stops it renumbering an imported identity column.
+                var bulkCopy = new SqlBulkCopy(_cmd.Connection, isKeepIdentity ? SqlBulkCopyOptions.KeepIdentity : SqlBulkCopyOptions.Default, null);
                 //Bulk Copy的列名和数据表列名的完全匹配
                 for (var i = 0; i < arrDataTableColumn.Length; i++)
                 {
@@ -550,6 +553,9 @@ namespace ZALLEVIO.Database
                         where = where + " and " + QuoteName(arrPrimaryKey[i]) + " = " + quotedTable + "." + QuoteName(arrPrimaryKey[i]);
                     }
                 }
+                // The DELETE and the INSERT run in one transaction, so a failed INSERT undoes the
+                // DELETE.
+                ExecuteNonQuery("begin transaction");
                 // A table without a primary key gets no DELETE, so imported rows are appended and
                 // nothing is replaced.
                 if (where.Length > 0)
@@ -589,9 +595,14 @@ namespace ZALLEVIO.Database
                     }
                 }
                 sql = sql + " from " + quotedTempTable;
-                // An INSERT with zero rows returns false from ExecuteNonQuery, but that result is
-                // not checked. An empty DataTable still leaves isOk true.
-                ExecuteNonQuery(sql);
+                if (isKeepIdentity)
+                {
+                    sql = "set identity_insert " + quotedTable + " on;" + sql + ";set identity_insert " + quotedTable + " off";
+                }
+                // An INSERT with zero rows returns false from ExecuteNonQuery, so an empty
+                // DataTable still leaves isOk true; any other failure rolls the DELETE back.
+                isOk = ExecuteNonQuery(sql) || table.Rows.Count == 0;
+                ExecuteNonQuery(isOk ? "commit transaction" : "rollback transaction");
                 //清空临时表
                 sql = "truncate table " + quotedTempTable;
                 // The temp table is emptied and dropped so another import on the same open
@@ -606,6 +617,9 @@ namespace ZALLEVIO.Database
                 LogFile.AddErrorLog(e);
                 LogFile.AddErrorLog(sql);
                 isOk = false;
+                //删除残留的临时表，以免同一连接上的下次导入失败
+                ExecuteNonQuery("if object_id(@tempTable) is not null drop table " + QuoteName("#" + tableName),
+                    new[] { new SqlParameter("@tempTable", "tempdb.." + QuoteName("#" + tableName)) });
             }
             finally
             {

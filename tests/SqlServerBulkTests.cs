@@ -32,7 +32,7 @@ namespace ZALLEVIO.Database.Tests
             var db = new DBHelperSqlServer(SqlServerTests.Conn());
             Assert.True(db.Open());
             db.ExecuteNonQuery("drop table if exists s_batch");
-            db.ExecuteNonQuery("create table s_batch (id int primary key, name nvarchar(50) null)");
+            db.ExecuteNonQuery("create table s_batch (id int primary key, name nvarchar(50) null unique)");
             db.ExecuteNonQuery("insert into s_batch values (1, 'old1'), (2, 'old2')");
 
             Assert.True(db.BatchInsertData(Rows("id", "name", 2, "new2", 3, "new3"), "s_batch"));
@@ -40,8 +40,22 @@ namespace ZALLEVIO.Database.Tests
             Assert.True(db.BatchInsertData(Rows("id", "name", 1, "new1"), "s_batch"));
             Assert.Equal("1new1,2new2,3new3", Names(db, "s_batch"));
             Assert.False(db.BatchInsertData(Rows("id", "name", 4, "a", 4, "b"), "s_batch"));
+            Assert.Equal("", db.ExecuteScalar("select count(1) from [#s_batch]"));
+            // the insert fails on the unique name after row 1 was deleted: the delete is undone
+            Assert.False(db.BatchInsertData(Rows("id", "name", 1, "new2"), "s_batch"));
             db.Close();
-            Assert.DoesNotContain("4", Names(new DBHelperSqlServer(SqlServerTests.Conn(), true), "s_batch"));
+            Assert.Equal("1new1,2new2,3new3", Names(new DBHelperSqlServer(SqlServerTests.Conn(), true), "s_batch"));
+        }
+
+        [Fact]
+        public void BatchInsertDataKeepsIdentityKeys()
+        {
+            var db = new DBHelperSqlServer(SqlServerTests.Conn(), true);
+            db.ExecuteNonQuery("drop table if exists s_identity");
+            db.ExecuteNonQuery("create table s_identity (id int identity(1,1) primary key, name nvarchar(50))");
+            db.ExecuteNonQuery("insert into s_identity (name) values ('a'), ('b'), ('c')");
+            Assert.True(db.BatchInsertData(Rows("id", "name", 3, "c2", 5, "e"), "s_identity"));
+            Assert.Equal("1a,2b,3c2,5e", Names(db, "s_identity"));
         }
 
         [Fact]
