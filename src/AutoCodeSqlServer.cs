@@ -131,8 +131,7 @@ namespace ZALLEVIO.Database
             {
                 foreach (string word in arrWords)
                 {
-                    // An empty segment from a double or trailing underscore reaches
-                    // ConvertOneWordToPascalStyle and throws on Substring(0, 1).
+                    // An empty segment from a double or trailing underscore adds nothing.
                     retFieldName += ConvertOneWordToPascalStyle(word);
                 }
             }
@@ -147,9 +146,9 @@ namespace ZALLEVIO.Database
         /// <returns></returns>
         private string ConvertOneWordToPascalStyle(string word)
         {
-            // Throws ArgumentOutOfRangeException for an empty word; one-character words skip the
-            // tail append below.
-            string ret = word.Substring(0, 1).ToUpper();
+            // An empty word (from a double, leading or trailing underscore) stays empty;
+            // one-character words skip the tail append below.
+            string ret = word.Length > 0 ? word.Substring(0, 1).ToUpper() : word;
             if (word.Length > 1)
             {
                 ret += word.Substring(1, word.Length - 1);
@@ -255,6 +254,7 @@ namespace ZALLEVIO.Database
                     if(strCount != ""0"")
                     {
                        msg=""主键冲突"";
+                       db.Close();
                        return success;
                     }
 【数据Param参数】
@@ -278,9 +278,9 @@ namespace ZALLEVIO.Database
 
             StringBuilder sbFieldName = new StringBuilder();
             StringBuilder sbFieldParamName = new StringBuilder();
-            // Seeded with "1=1" so every key column can be appended as " and col=@col"; the
-            // leading "1=1 and" is removed afterwards.
-            string strMethodParameterWherePrimaryKey = "1=1";
+            // Seeded with "1=0" so every key column can be appended as " and col=@col"; the
+            // leading "1=0 and" is removed afterwards.
+            string strMethodParameterWherePrimaryKey = "1=0";
             // Identity columns are skipped because the database assigns them, so they appear in
             // neither the column list nor the values list.
             foreach (DataRow row in tableStruct.Rows)
@@ -305,9 +305,9 @@ namespace ZALLEVIO.Database
                 }
             }
 
-            // With no non-identity primary key the condition stays "1=1", which the generated
-            // existence check matches against every row.
-            strMethodParameterWherePrimaryKey = strMethodParameterWherePrimaryKey.Replace("1=1 and", string.Empty);
+            // With no non-identity primary key the condition stays "1=0", so the generated
+            // existence check finds no conflict and the database assigns the identity.
+            strMethodParameterWherePrimaryKey = strMethodParameterWherePrimaryKey.Replace("1=0 and", string.Empty);
 
             // Both parameter arrays are built from all rows, including identity columns, even
             // though the insert column list excludes identity columns.
@@ -404,11 +404,15 @@ namespace ZALLEVIO.Database
 
             StringBuilder sbFieldName = new StringBuilder();
             StringBuilder sbFieldParamName = new StringBuilder();
+            StringBuilder sbPrimaryKeyParam = new StringBuilder();
+            sbPrimaryKeyParam.AppendLine("                    SqlParameter[] arrPrimaryKeyParam = new SqlParameter[]");
+            sbPrimaryKeyParam.AppendLine("                    {");
             string strMethodParameterWherePrimaryKey = "1=1";
             foreach (DataRow row in tableStruct.Rows)
             {
                 bool isIdentity = row["标识"].ToString() == "√";
-                if (!isIdentity)
+                // An identity key is still a key: it goes into the where and the arguments.
+                if (!isIdentity || row["主键"].ToString() == "√")
                 {
                     string fieldName = row["字段名"].ToString();
                     string fieldType = row["类型"].ToString();
@@ -419,19 +423,22 @@ namespace ZALLEVIO.Database
                         // Key parameters are typed by ConvertFieldTypeToVarType and named from the
                         // raw column via camel style, e.g. "User_Id" int gives "int user_Id".
                         methodParameter += ConvertFieldTypeToVarType(fieldType) + " " + ConvertOneWordToCamelStyle(fieldName) + ",";
+                        sbPrimaryKeyParam.AppendLine($"                         new SqlParameter(\"@{fieldName}\",{ConvertOneWordToCamelStyle(fieldName)}),");
                     }
 
                     sbFieldName.Append(fieldName).Append(" ,");
                     sbFieldParamName.Append("@").Append(fieldName).Append(",");
                 }
             }
-            // Drops the comma after the last key parameter; a table with no non-identity key
-            // leaves the method with no parameters.
+            sbPrimaryKeyParam.AppendLine("                    };");
+            // Drops the comma after the last key parameter; a table with no primary key leaves
+            // the method with no parameters.
             methodParameter = methodParameter.TrimEnd(',');
 
             strMethodParameterWherePrimaryKey = strMethodParameterWherePrimaryKey.Replace("1=1 and", string.Empty);
 
-            string strSqlParamKey = GetSqlParamCode(classVarName, tableStruct, true);
+            // The key parameters read the method's arguments, as it has no model instance.
+            string strSqlParamKey = sbPrimaryKeyParam.ToString();
             // The full parameter list is generated here but the Remove template has no place for
             // it.
             string strSqlParam = GetSqlParamCode(classVarName, tableStruct, false);
@@ -486,7 +493,8 @@ namespace ZALLEVIO.Database
             foreach (DataRow row in tableStruct.Rows)
             {
                 bool isIdentity = row["标识"].ToString() == "√";
-                if (!isIdentity)
+                // An identity key goes into the where, but never into the set list.
+                if (!isIdentity || row["主键"].ToString() == "√")
                 {
                     string fieldName = row["字段名"].ToString();
                     string fieldType = row["类型"].ToString();
@@ -495,9 +503,12 @@ namespace ZALLEVIO.Database
                     {
                         strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName, fieldName);
                     }
-                    // Key columns are included in the set list, so they are assigned their own
-                    // current values.
-                    sbUpdateField.Append($"{fieldName}=@{fieldName},");
+                    // Non-identity key columns are included in the set list, so they are assigned
+                    // their own current values.
+                    if (!isIdentity)
+                    {
+                        sbUpdateField.Append($"{fieldName}=@{fieldName},");
+                    }
                 }
             }
 
@@ -545,9 +556,8 @@ namespace ZALLEVIO.Database
             string strMethodParameterWherePrimaryKey = "1=1";
             foreach (DataRow row in dtTableDetails.Rows)
             {
-                bool isIdentity = row["标识"].ToString() == "√";
                 bool isPrimaryKey = row["主键"].ToString() == "√";
-                if (!isIdentity && isPrimaryKey)
+                if (isPrimaryKey)
                 {
                     strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", row["字段名"]);
                 }

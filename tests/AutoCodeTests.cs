@@ -60,6 +60,8 @@ namespace ZALLEVIO.Database.Tests
             Assert.Contains("insert into Book(Title ,Price )", add);
             Assert.Contains("values(@Title,@Price)", add);
             Assert.Contains("new SqlParameter(\"@Title\",b.Title),", add);
+            Assert.Contains("select count(1) from Book where 1=0", add);
+            Assert.Contains("select count(1) from Product where  Code=@Code", AutoCode.CreateAddFunction("Product"));
         }
 
         [Fact]
@@ -69,6 +71,12 @@ namespace ZALLEVIO.Database.Tests
             Assert.Contains("public bool RemoveProduct(string code)", remove);
             Assert.Contains("delete from Product where  Code=@Code", remove);
             Assert.Contains("db.ExecuteNonQuery(sql,arrPrimaryKeyParam)", remove);
+            Assert.Contains("new SqlParameter(\"@Code\",code),", remove);
+
+            string book = AutoCode.CreateRemoveFunction("Book");
+            Assert.Contains("public bool RemoveBook(int id)", book);
+            Assert.Contains("delete from Book where  Id=@Id", book);
+            Assert.Contains("new SqlParameter(\"@Id\",id),", book);
         }
 
         [Fact]
@@ -78,6 +86,7 @@ namespace ZALLEVIO.Database.Tests
             Assert.Contains("public bool UpdateUserInfo(UserInfo ui,out string msg)", update);
             Assert.Contains("update user_info set user_id=@user_id,user_name=@user_name,created=@created where  user_id=@user_id", update);
             Assert.Contains("new SqlParameter(\"@user_name\",ui.UserName),", update);
+            Assert.Contains("update Book set Title=@Title,Price=@Price where  Id=@Id", AutoCode.CreateUpdateFunction("Book"));
         }
 
         [Fact]
@@ -98,6 +107,7 @@ namespace ZALLEVIO.Database.Tests
             Assert.Contains("new SqlParameter(\"@user_id\",ui.UserId),", query);
             Assert.DoesNotContain("@user_name", query);
             Assert.Contains("DataTable dt = db.ExecuteSelectCommand(sql,arrPrimaryKeyParam);", query);
+            Assert.Contains("select * from Book where  Id=@Id", AutoCode.CreateQueryFunction(AutoCode.GetTableDetails("Book")));
         }
 
         [Fact]
