@@ -18,8 +18,8 @@ namespace ZALLEVIO.Database
         public static void AddErrorLog(Exception ex)
         {
 
-            // The TargetSite and Source values come from the exception. TargetSite is null for
-            // some exceptions, and ToString on it throws.
+            // The TargetSite and Source values come from the exception. TargetSite is null for an
+            // exception that was never thrown, and then the line stays empty.
             StringBuilder strBuilder = new StringBuilder();
             //错误时间
             strBuilder.Append("错误时间：").AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -28,7 +28,7 @@ namespace ZALLEVIO.Database
             //错误Source
             strBuilder.Append("错误源头：").AppendLine(ex.Source);
             //错误目标
-            strBuilder.Append("错误方法：").AppendLine(ex.TargetSite.ToString());
+            strBuilder.Append("错误方法：").AppendLine(ex.TargetSite?.ToString());
             //堆栈的跟踪
             strBuilder.Append("堆栈跟踪：").AppendLine(ex.StackTrace);
             strBuilder.AppendLine("************************************************************************************************************************************");
