@@ -618,8 +618,8 @@ namespace ZALLEVIO.Database
                 LogFile.AddErrorLog(sql);
                 isOk = false;
                 //删除残留的临时表，以免同一连接上的下次导入失败
-                ExecuteNonQuery("if object_id(@tempTable) is not null drop table " + QuoteName("#" + tableName),
-                    new[] { new SqlParameter("@tempTable", "tempdb.." + QuoteName("#" + tableName)) });
+                var tempTable = QuoteName("#" + tableName);
+                ExecuteNonQuery("if object_id(@tempTable) is not null drop table " + tempTable, new[] { new SqlParameter("@tempTable", "tempdb.." + tempTable) });
             }
             finally
             {
