@@ -65,7 +65,7 @@ namespace ZALLEVIO.Database
             {
                 success = false;
                 // Failures are logged and reported only through the return value, never thrown.
-                LogFile.AddErrorLog(ex);;
+                LogFile.AddErrorLog(ex);
             }
             return success;
         }
@@ -82,8 +82,7 @@ namespace ZALLEVIO.Database
             }
             catch (Exception ex)
             {
-                LogFile.AddErrorLog(ex); ;
-
+                LogFile.AddErrorLog(ex);
             }
         }
 

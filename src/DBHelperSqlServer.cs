@@ -199,9 +199,6 @@ namespace ZALLEVIO.Database
             // These parameters are attached to the shared command. The finally block clears them
             // so the next call starts with an empty collection.
             _cmd.Parameters.AddRange(arrParam);
-            // This second pass has no effect, because the same objects were already normalized
-            // above.
-            CheckSqlParameter(arrParam);
             var isOk = false;
             try
             {
@@ -426,11 +423,11 @@ namespace ZALLEVIO.Database
             //获取limit 的 offset值
             var offset = (pageIndex - 1) * pageSize;
             //拼接limit 的 offset值
-            string sqlGetDataSafe = $"{sql} offset {offset} rows fetch next {pageSize} rows only;";
+            string pageSql = $"{sql} offset {offset} rows fetch next {pageSize} rows only;";
             // The pageIndex is 1-based. With pageSize 20 and pageIndex 3, the offset is 40, giving
             // rows 41–60. The given sql must end with an ORDER BY, because OFFSET/FETCH requires
             // one. The page values are written into the text, not passed as parameters.
-            return sqlGetDataSafe;
+            return pageSql;
 
         }
 
@@ -890,37 +887,35 @@ namespace ZALLEVIO.Database
             var strBuilder = new StringBuilder();
             if (table.Rows.Count > 0)
             {
+                // The table name is inserted unquoted, while column and type names are
+                // bracketed.
+                strBuilder.Append("create table " + tableName + " ( ");
+                foreach (DataRow row in table.Rows)
                 {
-                    // The table name is inserted unquoted, while column and type names are
-                    // bracketed.
-                    strBuilder.Append("create table " + tableName + " ( ");
-                    foreach (DataRow row in table.Rows)
+                    //字段名
+                    var columnName = row["字段名"].ToString();
+                    //字段类型
+                    var columnDataType = row["字段类型"].ToString();
+                    //字段长度
+                    var columnLength = row["字段长度"].ToString();
+                    //小数位数
+                    var decimals = row["小数位数"].ToString();
+                    //是否为空
+                    var isNull = row["是否为空"].ToString() == "1" ? "null" : "not null";
+                    strBuilder.Append("[" + columnName + "] " + "[" + columnDataType + "] ");
+                    if (decimals.Length > 0)
                     {
-                        //字段名
-                        var columnName = row["字段名"].ToString();
-                        //字段类型
-                        var columnDataType = row["字段类型"].ToString();
-                        //字段长度
-                        var columnLength = row["字段长度"].ToString();
-                        //小数位数
-                        var decimals = row["小数位数"].ToString();
-                        //是否为空
-                        var isNull = row["是否为空"].ToString() == "1" ? "null" : "not null";
-                        strBuilder.Append("[" + columnName + "] " + "[" + columnDataType + "] ");
-                        if (decimals.Length > 0)
-                        {
-                            strBuilder.Append("(" + columnLength + "," + decimals + ") ");
-                        }
-                        else
-                        {
-                            strBuilder.Append("(" + columnLength + ")");
-                        }
-                        strBuilder.Append(isNull + ",");
+                        strBuilder.Append("(" + columnLength + "," + decimals + ") ");
                     }
-                    // The key columns are joined unquoted. An empty array produces "primary key
-                    // ()".
-                    strBuilder.Append("primary key (" + string.Join(",", arrPrimaryKey) + "))");
+                    else
+                    {
+                        strBuilder.Append("(" + columnLength + ")");
+                    }
+                    strBuilder.Append(isNull + ",");
                 }
+                // The key columns are joined unquoted. An empty array produces "primary key
+                // ()".
+                strBuilder.Append("primary key (" + string.Join(",", arrPrimaryKey) + "))");
             }
             return strBuilder.ToString();
         }
