@@ -115,10 +115,9 @@ namespace ZALLEVIO.Database
         /// <returns></returns>
         private string ConvertFieldNameToMemberName(string fieldName)
         {
-            string str = fieldName;
             // Splitting on '_' turns "user_name" into ["user","name"], which become "UserName";
             // "id" with no underscore becomes "Id".
-            string[] arrWords = str.Split('_');
+            string[] arrWords = fieldName.Split('_');
             string retFieldName = string.Empty;
 
             if (arrWords.Length == 1)
@@ -180,8 +179,7 @@ namespace ZALLEVIO.Database
         /// <returns></returns>
         private string ConvertTableNameToClassName(string tableName)
         {
-            string str = tableName;
-            string[] arrWords = str.Split('_');
+            string[] arrWords = tableName.Split('_');
             string ret = string.Empty;
 
             if (arrWords.Length == 1)
@@ -207,8 +205,7 @@ namespace ZALLEVIO.Database
         {
             // Keeps only the capitals and lower-cases them, so class "UserInfo" gives variable
             // "ui" and "Order" gives "o"; a class name with no A-Z letters gives an empty name.
-            string ret = GetUpperChar(className).ToLower();
-            return ret;
+            return GetUpperChar(className).ToLower();
         }
 
         /// <summary>
@@ -289,13 +286,10 @@ namespace ZALLEVIO.Database
                 if (!isIdentity)
                 {
                     string fieldName = row["字段名"].ToString();
-                    string fieldType = row["类型"].ToString();
                     bool isPrimaryKey = row["主键"].ToString() == "√";
                     if (isPrimaryKey)
                     {
-                        // The format has one placeholder used twice; the second fieldName argument
-                        // is ignored.
-                        strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName, fieldName);
+                        strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName);
                     }
 
                     // Each name is followed by " ," so the list reads "a ,b ,"; TrimEnd(',') later
@@ -334,21 +328,21 @@ namespace ZALLEVIO.Database
         {
             StringBuilder sb = new StringBuilder();
 
-            string paramTypeName = isPrimaryKey ? "arrPrimaryKeyParam" : "arrParam";
+            string paramArrayName = isPrimaryKey ? "arrPrimaryKeyParam" : "arrParam";
 
             // The leading spaces indent the generated array to line up inside the method
             // templates.
-            sb.AppendLine($"                    SqlParameter[] {paramTypeName} = new SqlParameter[]");
+            sb.AppendLine($"                    SqlParameter[] {paramArrayName} = new SqlParameter[]");
             sb.AppendLine("                    {");
 
             foreach (DataRow row in dtTableDetails.Rows)
             {
                 string fieldName = row["字段名"].ToString();
 
-                bool isPrivaryKeyData = row["主键"].ToString() == "√";
+                bool isPrimaryKeyData = row["主键"].ToString() == "√";
                 // In key mode only primary-key rows are emitted; in full mode every column,
                 // identity included, becomes a parameter.
-                if (isPrimaryKey && !isPrivaryKeyData)//生成主键sql参数时，跳过非主键字段
+                if (isPrimaryKey && !isPrimaryKeyData)//生成主键sql参数时，跳过非主键字段
                 {
                     continue;
                 }
@@ -397,13 +391,10 @@ namespace ZALLEVIO.Database
                 }";
             string className = ConvertTableNameToClassName(tableName);
             string methodName = "Remove" + className;
-            string classVarName = ConvertClassNameToVarName(className);
             string methodParameter = string.Empty;
 
             DataTable tableStruct = GetTableDetails(tableName);
 
-            StringBuilder sbFieldName = new StringBuilder();
-            StringBuilder sbFieldParamName = new StringBuilder();
             StringBuilder sbPrimaryKeyParam = new StringBuilder();
             sbPrimaryKeyParam.AppendLine("                    SqlParameter[] arrPrimaryKeyParam = new SqlParameter[]");
             sbPrimaryKeyParam.AppendLine("                    {");
@@ -419,15 +410,12 @@ namespace ZALLEVIO.Database
                     bool isPrimaryKey = row["主键"].ToString() == "√";
                     if (isPrimaryKey)
                     {
-                        strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName, fieldName);
+                        strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName);
                         // Key parameters are typed by ConvertFieldTypeToVarType and named from the
                         // raw column via camel style, e.g. "User_Id" int gives "int user_Id".
                         methodParameter += ConvertFieldTypeToVarType(fieldType) + " " + ConvertOneWordToCamelStyle(fieldName) + ",";
                         sbPrimaryKeyParam.AppendLine($"                         new SqlParameter(\"@{fieldName}\",{ConvertOneWordToCamelStyle(fieldName)}),");
                     }
-
-                    sbFieldName.Append(fieldName).Append(" ,");
-                    sbFieldParamName.Append("@").Append(fieldName).Append(",");
                 }
             }
             sbPrimaryKeyParam.AppendLine("                    };");
@@ -439,9 +427,6 @@ namespace ZALLEVIO.Database
 
             // The key parameters read the method's arguments, as it has no model instance.
             string strSqlParamKey = sbPrimaryKeyParam.ToString();
-            // The full parameter list is generated here but the Remove template has no place for
-            // it.
-            string strSqlParam = GetSqlParamCode(classVarName, tableStruct, false);
 
             string sql = sqlCode.Replace("【方法名】", methodName);
             sql = sql.Replace("【参数列表】", methodParameter);
@@ -497,11 +482,10 @@ namespace ZALLEVIO.Database
                 if (!isIdentity || row["主键"].ToString() == "√")
                 {
                     string fieldName = row["字段名"].ToString();
-                    string fieldType = row["类型"].ToString();
                     bool isPrimaryKey = row["主键"].ToString() == "√";
                     if (isPrimaryKey)
                     {
-                        strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName, fieldName);
+                        strMethodParameterWherePrimaryKey += string.Format(" and {0}=@{0}", fieldName);
                     }
                     // Non-identity key columns are included in the set list, so they are assigned
                     // their own current values.
@@ -514,8 +498,6 @@ namespace ZALLEVIO.Database
 
             strMethodParameterWherePrimaryKey = strMethodParameterWherePrimaryKey.Replace("1=1 and", string.Empty);
 
-            // The key-only array is built but the Update template never uses it.
-            string strSqlParamKey = GetSqlParamCode(classVarName, tableStruct, true);
             string strSqlParam = GetSqlParamCode(classVarName, tableStruct, false);
 
             string sql = sqlCode.Replace("【方法名】", methodName);
@@ -583,7 +565,7 @@ namespace ZALLEVIO.Database
         {
             // Model template: public fields for every column plus a constructor taking the
             // non-identity primary keys.
-            string codeClassName = @"
+            string codeClass = @"
             public class 【类名称】
             {
 【类成员】
@@ -637,7 +619,7 @@ namespace ZALLEVIO.Database
             // closing brace.
             strPrimaryKeyParameterSet = strPrimaryKeyParameterSet.TrimEnd('\n').TrimEnd('\r');
 
-            string strClass = codeClassName.Replace("【类名称】", className);
+            string strClass = codeClass.Replace("【类名称】", className);
             strClass = strClass.Replace("【类成员】", sbClassMember.ToString());
             strClass = strClass.Replace("【主键参数】", strPrimaryKeyParameter);
             strClass = strClass.Replace("【主键参数赋值】", strPrimaryKeyParameterSet);
