@@ -355,8 +355,8 @@ class Session
         {
             // an empty copy of the source's columns; a #name is a temp table of this connection
             // (the identity column stays one, as SELECT INTO keeps it)
-            string target = m.Groups[1].Value, identity = IdentityOf(Unquote(m.Groups[2].Value));
-            var columns = TableInfo(Unquote(m.Groups[2].Value)).Select(c => c.Name == identity ? $"[{c.Name}] integer primary key autoincrement" : $"[{c.Name}] {c.Type}");
+            string target = m.Groups[1].Value, source = Unquote(m.Groups[2].Value), identity = IdentityOf(source);
+            var columns = TableInfo(source).Select(c => c.Name == identity ? $"[{c.Name}] integer primary key autoincrement" : $"[{c.Name}] {c.Type}");
             string temp = Unquote(target).StartsWith('#') ? "temp " : "";
             NonQuery($"create {temp}table {target} ({string.Join(", ", columns)})", parameters, done, more);
         }
@@ -367,7 +367,6 @@ class Session
         else if ((m = Regex.Match(sql, @"^set\s+identity_insert\s+(\S+)\s+(on|off)$", RegexOptions.IgnoreCase)).Success)
         {
             string table = Unquote(m.Groups[1].Value);
-            if (IdentityOf(table) == null) throw new InvalidOperationException($"Table '{table}' does not have the identity property. Cannot perform SET operation.");
             if (m.Groups[2].Value.Equals("on", StringComparison.OrdinalIgnoreCase)) _identityInsert.Add(table); else _identityInsert.Remove(table);
             Done(done, more, 0, 0);
         }
